@@ -4,6 +4,9 @@ using UnityEngine;
 
 namespace MachinimaTools
 {
+    // Which way a body mount's angles hang: the character's facing, the bone itself, or fixed axes.
+    public enum MountFrame { Actor, Bone, World }
+
     /// <summary>
     /// Plugs into RoR2's camera system as a custom ICameraStateProvider.
     /// </summary>
@@ -307,7 +310,7 @@ namespace MachinimaTools
             {
                 case MountFrame.World:
                     return Quaternion.identity;
-                case MountFrame.BodyForward:
+                case MountFrame.Actor:
                     Vector3 fwd = Vector3.forward;
                     CharacterDirection cd = AimTarget.characterDirection;
                     if (cd != null) fwd = cd.forward;

@@ -171,7 +171,7 @@ namespace MachinimaTools
                 $"pos   {p.x,8:0.00} {p.y,8:0.00} {p.z,8:0.00}\n" +
                 $"rot   {e.y,8:0.0}° yaw  {e.x,6:0.0}° pitch  {e.z,5:0.0}° roll\n" +
                 $"lens  {cam.FocalLength35mm:0}mm  f/{Cfg.Aperture.Value:0.0}  {cam.Fov:0.0}° fov" +
-                (d.Optics.Mode == CameraOptics.FocusMode.Off
+                (d.Optics.Mode == Lens.FocusMode.Off
                     ? "   dof off"
                     : $"   focus <color=#9dffa8>{d.Optics.CurrentFocus:0.#}m</color> blur@{d.Optics.BlurFocalLength:0}mm " +
                       (d.Optics.Racking ? "<color=#ffd28a>RACKING</color>" : d.Optics.Mode.ToString().ToLower())) + "\n" +

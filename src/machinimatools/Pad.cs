@@ -192,4 +192,21 @@ namespace MachinimaTools
         public static bool IsHeldAction(PadAction a)
             => a == PadAction.Fast || a == PadAction.Slow || a == PadAction.Up || a == PadAction.Down;
     }
+
+    // The pad's axes, in the order Pad.Sample reads them.
+    public enum PadAxis { LeftStickX, LeftStickY, RightStickX, RightStickY, Triggers, DPadX, DPadY }
+
+    // The pad's buttons, in the order Pad.Button reads them.
+    public enum PadButton { A, B, X, Y, LeftBumper, RightBumper, LeftStick, RightStick, Back }
+
+    // What an axis drives.
+    public enum PadAxisAction { MoveX, MoveY, MoveZ, LookX, LookY, Fov, Roll }
+
+    // What a button does. Fast, Slow, Up and Down act while held.
+    public enum PadAction
+    {
+        AddKeyframe, PlayShot, NextTarget, ReleaseTarget, RigMode, LevelRoll, FocusMode, RackFocus,
+        Screenshot, Record, FreezeAll, FreezeWorld, Hud, DollyZoom, Panel, LightsToggle, ToggleFocus,
+        Slow, Fast, Up, Down
+    }
 }
