@@ -29,6 +29,13 @@ namespace Example
                 line = line.Trim();
                 if (line.Length > 0 && !line.StartsWith("#")) Console.WriteLine(host.Run(line));
             }
+            Settle();
+        }
+
+        // Frames run faster than real time here: image writes still in flight finish first, as they would while the game runs on.
+        private static void Settle()
+        {
+            while (Capture.Instance != null && Capture.Instance.Pending > 0) System.Threading.Thread.Sleep(5);
         }
 
         private static void Frames(int n)
@@ -155,6 +162,7 @@ namespace Example
             foreach (ParticleSystem p in UnityEngine.Object.FindObjectsOfType<ParticleSystem>())
                 sb.AppendLine($"particles {p.name} rate {p.emission.rateOverTime.constantMax:0.#} playing {p.isPlaying} pos {p.transform.position}");
             sb.AppendLine($"move {_stage.Player.inputBank.moveVector}");
+            Settle();
             string dir = Path.Combine(_stage.ConfigDir, "MachinimaTools");
             if (Directory.Exists(dir))
                 foreach (string f in Directory.GetFiles(dir, "*", SearchOption.AllDirectories).OrderBy(f => f))
