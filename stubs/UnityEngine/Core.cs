@@ -37,8 +37,7 @@ namespace UnityEngine
         // There is one scene and it is never unloaded.
         public static void DontDestroyOnLoad(Object target) { }
 
-        public static T[] FindObjectsOfType<T>() where T : Object =>
-            Live.OfType<T>().Where(o => !(o is Component c) || c.gameObject.activeInHierarchy).ToArray();
+        public static T[] FindObjectsOfType<T>() where T : Object => Live.OfType<T>().ToArray();
 
         // Unity's null: a destroyed object compares equal to null.
         private static bool IsNull(Object o) => (object)o == null || o._destroyed;
@@ -73,10 +72,6 @@ namespace UnityEngine
 
         public Transform transform { get; }
         public int layer { get; set; }
-        public bool activeSelf { get; private set; } = true;
-        public bool activeInHierarchy => activeSelf && (transform.parent == null || transform.parent.gameObject.activeInHierarchy);
-
-        public void SetActive(bool value) { activeSelf = value; }
 
         // Awake runs at once, as Unity runs it for an active object.
         public T AddComponent<T>() where T : Component
@@ -256,7 +251,7 @@ namespace UnityEngine
         private static void Broadcast(string message)
         {
             foreach (MonoBehaviour b in Object.Live.OfType<MonoBehaviour>().ToArray())
-                if (b && b.enabled && b.gameObject.activeInHierarchy) Send(b, message);
+                if (b && b.enabled) Send(b, message);
         }
 
         internal static void Stop(MonoBehaviour owner) { Waiting.RemoveAll(c => c.Owner == owner); }
