@@ -133,7 +133,7 @@ namespace Example
             var sb = new StringBuilder();
             CameraRigController rig = _stage.Rig;
             sb.AppendLine($"time {Time.timeScale:0.###}x  fixed {Time.fixedDeltaTime:0.####}  cursor {Cursor.lockState}");
-            sb.AppendLine($"rig hud {rig.isHudAllowed}  control {rig.isControlAllowed}  fading {rig.enableFading}  shake {rig.localUserViewer.userProfile.screenShakeScale}");
+            sb.AppendLine($"rig hud {rig.isHudAllowed}  look {rig.isUserLookAllowed}  control {rig.isControlAllowed}  fading {rig.enableFading}  shake {rig.localUserViewer.userProfile.screenShakeScale}");
             foreach (CharacterBody b in CharacterBody.readOnlyInstancesList)
             {
                 Transform model = b.modelLocator.modelTransform;

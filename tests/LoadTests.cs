@@ -1,4 +1,5 @@
 using System.IO;
+using System.Text.RegularExpressions;
 using HarmonyLib;
 using MachinimaTools;
 using RoR2;
@@ -16,9 +17,12 @@ namespace Tests
             Start(false);
             System.Console.SetOut(new StreamWriter(System.Console.OpenStandardOutput()) { AutoFlush = true });
             Assert.Contains("[Info   :Machinima Tools] Machinima Tools 1.0.0 loaded. F2 in a run.", log.ToString());
-            string cfg = File.ReadAllText(Path.Combine(Stage.ConfigDir, "com.gobo.machinimatools.cfg"));
+            // Every entry, alone or in the pad's mapping arrays, is a "Key = value" line.
+            int entries = 0;
             foreach (var f in typeof(MachinimaTools.Cfg).GetFields())
-                if (f.GetValue(null) is BepInEx.Configuration.ConfigEntryBase e) Assert.Contains($"\n{e.Definition.Key} = ", cfg);
+                entries += f.GetValue(null) is System.Array a ? a.Length : f.GetValue(null) is BepInEx.Configuration.ConfigEntryBase ? 1 : 0;
+            string[] lines = File.ReadAllLines(Path.Combine(Stage.ConfigDir, "com.gobo.machinimatools.cfg"));
+            Assert.Equal(entries, System.Array.FindAll(lines, l => Regex.IsMatch(l, @"^\w+ = ")).Length);
             var patches = Harmony.GetPatchInfo(AccessTools.Method(typeof(PlayerCharacterMasterController), "Update"));
             Assert.Contains(patches.Postfixes, p => p.owner == Plugin.Guid);
         }

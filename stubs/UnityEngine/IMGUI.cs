@@ -35,7 +35,6 @@ namespace UnityEngine
     {
         public GUIStyle label { get; } = new GUIStyle();
         public GUIStyle box { get; } = new GUIStyle();
-        public GUIStyle button { get; } = new GUIStyle();
     }
 
     public sealed class GUILayoutOption

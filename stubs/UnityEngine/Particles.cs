@@ -11,10 +11,9 @@ namespace UnityEngine
     public sealed class ParticleSystem : Component
     {
         public bool isPlaying { get; private set; }
-        public bool isPaused { get; private set; }
 
-        public void Play() { isPlaying = true; isPaused = false; }
-        public void Pause() { isPlaying = false; isPaused = true; }
+        public void Play() { isPlaying = true; }
+        public void Pause() { isPlaying = false; }
 
         // Unity's modules are handles onto the system; here each is one object the system keeps.
         public MainModule main { get; } = new MainModule();
