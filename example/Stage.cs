@@ -87,7 +87,8 @@ namespace Example
             Transform root = Bone("root", model.transform, Vector3.zero);
             Transform pelvis = Bone("pelvis", Bone("base", root, new Vector3(0f, 0.9f, 0f)), new Vector3(0f, 0.1f, 0f));
             Transform chest = Bone("chest", pelvis, new Vector3(0f, 0.4f, 0f));
-            Bone("head", chest, new Vector3(0f, 0.35f, 0f));
+            // The head looks a little aside and down, as in an idle pose.
+            Bone("head", chest, new Vector3(0f, 0.35f, 0f)).localRotation = Quaternion.Euler(10f, 25f, 0f);
             Bone("muzzle", Bone("hand.l", chest, new Vector3(-0.35f, -0.1f, 0.2f)), new Vector3(0f, 0f, 0.4f));
             return body;
         }

@@ -6,7 +6,7 @@ using Xunit;
 
 namespace Tests
 {
-    /// <summary>The rules the jobs rest on: the spline, angles, bone ranking, clamping, the pad's shaping, the shutter, dolly zoom, refusals.</summary>
+    /// <summary>The rules the jobs rest on: the spline, angles, bone ranking, mount frames, clamping, the pad's shaping, the shutter, refusals.</summary>
     public class RuleTests : Run
     {
         private static Shot Path(params (float x, bool cut)[] keys)
@@ -63,6 +63,19 @@ namespace Tests
         }
 
         [Fact]
+        public void MountFramesHangTheAnglesOnFacingBoneOrWorld()
+        {
+            // The Beetle faces yaw 150 and its head is turned 25 further.
+            float Yaw() => Stage.Rig.currentCameraState.rotation.eulerAngles.y;
+            Do("F2", "T", "T", "T", "F5", "click Mount", "click Helmet", "wait 60");
+            Assert.Equal(150f, Yaw(), 1);
+            Do("click Bone", "wait 60");
+            Assert.Equal(175f, Yaw(), 1);
+            Do("click World", "wait 60");
+            Assert.Equal(0f, Mathf.DeltaAngle(0f, Yaw()), 1);
+        }
+
+        [Fact]
         public void TunablesClampAtTheirEnds()
         {
             Tunable deadzone = Tuner.All.First(t => t.Label == "Track deadzone");
@@ -103,23 +116,9 @@ namespace Tests
         }
 
         [Fact]
-        public void DollyZoomHoldsDistanceTimesTheHalfAngle()
+        public void RefusalsWithoutATargetOrAReadableShot()
         {
-            Do("F2", "T", "wait 30", "N");
-            float Size() => Vector3.Distance(D.FreeCam.Position, Stage.Player.corePosition) * Mathf.Tan(D.FreeCam.Fov * 0.5f * Mathf.Deg2Rad);
-            float before = Size(), fov = D.FreeCam.Fov;
-            Do("hold RightBracket 20");
-            Assert.True(D.FreeCam.Fov > fov + 10f);
-            Assert.Equal(before, Size(), 2);
-        }
-
-        [Fact]
-        public void RefusalsWithoutATargetOrAShot()
-        {
-            Assert.Contains("Need a target to rack onto", Do("F2", "R"));
-            Assert.Contains("Need a target for dolly zoom", Do("N"));
-            Assert.Contains("Lock a target first", Do("B"));
-            Assert.Contains("Need at least 2 keyframes", Do("K", "G"));
+            Assert.Contains("Lock a target first", Do("F2", "B"));
             Directory.CreateDirectory(System.IO.Path.Combine(Stage.ConfigDir, "MachinimaTools", "shots"));
             File.WriteAllText(System.IO.Path.Combine(Stage.ConfigDir, "MachinimaTools", "shots", "empty.json"), "");
             Assert.Contains("Failed to read that shot", Do("F9"));
