@@ -628,6 +628,6 @@ namespace MachinimaTools
 
         public bool IsUserLookAllowed(CameraRigController rig) { return Focus == ControlFocus.Character; }
         public bool IsUserControlAllowed(CameraRigController rig) { return Focus == ControlFocus.Character; }
-        public bool IsHudAllowed(CameraRigController rig) { return ShowHud; }
+        public bool IsHudAllowed(CameraRigController rig) { return ShowHud && !(Capture.Instance != null && Capture.Instance.Hiding); }
     }
 }

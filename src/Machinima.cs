@@ -189,8 +189,8 @@ namespace MachinimaTools
             {
                 ReadHotkeys();
                 ReadShotKeys();
-                ReadPad();
             }
+            ReadPad();
 
             // A running shot owns the transform.
             if (Playing)
@@ -558,6 +558,7 @@ namespace MachinimaTools
             }
             if (Current.Playable)
             {
+                _transient = null;
                 Playing = true;
                 _playStart = Time.unscaledTime;
                 Notify($"Playing {Current.duration:0.#}s");
@@ -656,6 +657,7 @@ namespace MachinimaTools
             }
             else
             {
+                Playing = false;
                 FreeCam.SetPose(mark.pos, mark.yaw, mark.pitch, mark.roll, mark.fov);
             }
             Notify($"Bookmark {i}");

@@ -51,10 +51,11 @@ namespace Tests
         [Fact]
         public void J15_StillAndSequenceWritePngs_OverlayHidden_TimeLimitStops()
         {
-            Do("F2", "F10", "wait 3");
+            Do("F2", "F3", "F10", "wait 3");
             Assert.StartsWith("Shot still_", D.LastMessage);
             Do("F11", "wait 9");
             Assert.Empty(GUI.Frame);
+            Assert.False(Stage.Rig.isHudAllowed);  // the game's HUD is hidden too, though F3 shows it
             Do("Escape", "world");
             int frames = int.Parse(D.LastMessage.Split(' ')[1]);  // "Stopped. N frames..."
             string caps = Path.Combine(Stage.ConfigDir, "MachinimaTools", "captures");
@@ -85,10 +86,10 @@ namespace Tests
         [Fact]
         public void J17_BookmarksStoreAndRecall_SnappedOrBlended()
         {
-            Do("F2", "hold D 20", "mouse 15 0 5", "wait 30", "with LeftAlt Alpha3");
+            Do("F2", "K", "hold D 20", "mouse 15 0 5", "wait 30", "with LeftAlt Alpha3");
             Assert.Equal("Bookmark 3 stored", D.LastMessage);
             Vector3 mark = Pos, look = Stage.Rig.currentCameraState.rotation * Vector3.forward;
-            Do("hold W 30", "mouse -30 0 5", "wait 30", "Alpha3");
+            Do("hold W 30", "mouse -30 0 5", "wait 30", "K", "G", "wait 20", "Alpha3", "wait 20");  // a snapped recall stops the shot
             Near(mark, Pos);
             Near(look, Stage.Rig.currentCameraState.rotation * Vector3.forward);
             C.BookmarkBlend.Value = 1f;
@@ -99,6 +100,8 @@ namespace Tests
             Do("wait 40", "Alpha4");
             Near(mark, Pos);
             Assert.Equal("No bookmark 4. LeftAlt+4 to store.", D.LastMessage);
+            Do("Alpha3", "wait 25", "G", "G");  // a stopped glide leaves G to play the shot from its start
+            Near(D.Current.Evaluate(0f).pos, Pos);
         }
 
         [Fact]
@@ -240,6 +243,11 @@ namespace Tests
             Near(held, Pos);
             Do("pad Back");
             Assert.Equal(FreeCamRig.ControlFocus.Camera, D.FreeCam.Focus);
+            C.PadButtonMap[(int)PadButton.Y].Value = PadAction.Panel;
+            Do("pad Y");
+            bool opened = Menu.Instance.Open;
+            Do("pad Y");
+            Assert.Equal((true, false), (opened, Menu.Instance.Open));  // the pad alone closes the panel it opened
         }
 
         [Fact]
