@@ -64,7 +64,7 @@ namespace Example
                 case "with": Hold(new[] { Key(w[1]), Key(w[2]) }, 1); break;
                 case "wait": Frames(last); break;
                 case "mouse":
-                    for (int i = 0; i < last; i++)
+                    for (int i = 0; i < (w.Length > 3 ? last : 1); i++)
                     {
                         Input.Mouse(float.Parse(w[1]), float.Parse(w[2]), 0f);
                         Frames(1);
@@ -86,7 +86,7 @@ namespace Example
                     Frames(1);
                     button.Set(false);
                     break;
-                case "stick": Stick(w[1], float.Parse(w[2]), float.Parse(w[3]), last); break;
+                case "stick": Stick(w[1], float.Parse(w[2]), float.Parse(w[3]), w.Length > 4 ? last : 1); break;
                 case "screen": shown = Screen(); break;
                 case "world": shown = World(); break;
                 default: Hold(new[] { Key(w[0]) }, 1); break;

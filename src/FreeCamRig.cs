@@ -451,14 +451,18 @@ namespace MachinimaTools
             {
                 // Orbit and follow keep their own rig distance.
                 case RigMode.Orbit:
-                    Cfg.OrbitRadius.Value = Mathf.Clamp(dist, 0.5f, 300f);
+                    // The radius is flat; the height takes its share of the distance.
+                    Cfg.OrbitRadius.Value = Mathf.Clamp(Mathf.Sqrt(Mathf.Max(0f, dist * dist - Cfg.OrbitHeight.Value * Cfg.OrbitHeight.Value)), 0.5f, 300f);
                     break;
                 case RigMode.Follow:
-                    Cfg.FollowDistance.Value = Mathf.Clamp(dist, 0.5f, 200f);
+                    Cfg.FollowDistance.Value = Mathf.Clamp(Mathf.Sqrt(Mathf.Max(0f, dist * dist
+                        - Cfg.FollowHeight.Value * Cfg.FollowHeight.Value - Cfg.FollowSide.Value * Cfg.FollowSide.Value)), 0.5f, 200f);
                     break;
                 case RigMode.Mount:
                     // Mount locks the rig to a body bone. Pulling it in or out
-                    // would fight the attachment, so dolly zoom is ignored there.
+                    // would fight the attachment, so dolly zoom is ignored there: the zoom
+                    // stands, and the size lock starts again from it.
+                    _dollyK = Mathf.Tan(_fov * 0.5f * Mathf.Deg2Rad) * Mathf.Max(0.1f, Vector3.Distance(_pos, AimTarget.corePosition));
                     break;
                 default:
                     // Free walks the rig back or forward along the line to the target.

@@ -52,7 +52,7 @@ namespace MachinimaTools
         private bool _sunSaved;
         private bool _ambSaved;
         private AmbientMode _ambMode;
-        private Color _ambLight, _ambSky, _ambEq, _ambGround;
+        private Color _ambLight, _ambSky, _ambEq, _ambGround, _ambSet;
         private float _ambIntensity;
 
         public bool SunFound => _sun != null;
@@ -281,7 +281,8 @@ namespace MachinimaTools
 
         private void ApplyAmbient()
         {
-            if (!_ambSaved)
+            // A new scene brings its own ambient over ours: that one is what to put back.
+            if (!_ambSaved || RenderSettings.ambientMode != AmbientMode.Flat || !RenderSettings.ambientLight.Equals(_ambSet))
             {
                 _ambMode = RenderSettings.ambientMode;
                 _ambLight = RenderSettings.ambientLight;
@@ -295,7 +296,7 @@ namespace MachinimaTools
             // One flat ambient colour from a single tint, so the whole world shares it.
             RenderSettings.ambientMode = AmbientMode.Flat;
             var c = Tinted(Cfg.AmbientKelvin.Value, Cfg.AmbientHue.Value, Cfg.AmbientSat.Value) * Cfg.AmbientIntensity.Value;
-            RenderSettings.ambientLight = c;
+            RenderSettings.ambientLight = _ambSet = c;
         }
 
         private void RestoreAmbient()

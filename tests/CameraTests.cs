@@ -227,6 +227,11 @@ namespace Tests
             Do("hold RightBracket 30");
             Assert.True(S.fov > fov);
             Assert.Equal(size, Size(), 3);
+            // In orbit the zoom stands once the rig settles: the flat radius is set under the orbit's height.
+            Do("U", "wait 60", "U", "wait 120", "hold RightBracket 30");
+            fov = S.fov;
+            Do("wait 120");
+            Assert.InRange(S.fov, fov - 0.5f, fov + 0.5f);
             Assert.Equal("Dolly zoom off", Say("N"));
         }
     }

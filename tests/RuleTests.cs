@@ -42,6 +42,10 @@ namespace Tests
             Shot eased = Path((0f, false), (10f, false));
             eased.easeEnds = true;
             Assert.True(eased.Evaluate(0.1f).pos.x < Path((0f, false), (10f, false)).Evaluate(0.1f).pos.x);
+            // ...and an inner key's time is still where the eased playback reaches it.
+            eased = Path((0f, false), (10f, false), (20f, false), (30f, false));
+            eased.easeEnds = true;
+            Assert.Equal(10f, eased.Evaluate(eased.KeyTime(1)).pos.x, 3);
         }
 
         [Fact]

@@ -37,6 +37,7 @@ namespace MachinimaTools
         private void OnDestroy()
         {
             if (Recording) StopSequence();
+            if (_rt != null) { _rt.Release(); Destroy(_rt); }
             if (Instance == this) Instance = null;
         }
 

@@ -117,7 +117,10 @@ namespace MachinimaTools
                 int end = SectionEnd(start);
                 if (i <= end)
                 {
-                    int segment = end > start ? i - start : 0;
+                    float segment = end > start ? i - start : 0;
+                    // Playback eases each run with a smoothstep; the key sits where that reaches it.
+                    if (easeEnds && end > start)
+                        segment = (0.5f - Mathf.Sin(Mathf.Asin(1f - 2f * segment / Segments(start, end)) / 3f)) * Segments(start, end);
                     return (before + segment) / total;
                 }
                 before += Segments(start, end);

@@ -44,9 +44,9 @@ namespace MachinimaTools
             {
                 if (Kept(rb)) continue;
                 bool kinematic = rb.isKinematic;
-                Vector3 velocity = rb.velocity;
+                Vector3 velocity = rb.velocity, spin = rb.angularVelocity;
                 rb.isKinematic = true;
-                Hold(rb, () => { rb.isKinematic = kinematic; rb.velocity = velocity; });
+                Hold(rb, () => { rb.isKinematic = kinematic; rb.velocity = velocity; rb.angularVelocity = spin; });
             }
             foreach (var a in FindObjectsOfType<Animator>())
             {

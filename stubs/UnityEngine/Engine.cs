@@ -175,6 +175,7 @@ namespace UnityEngine
     {
         public bool isKinematic { get; set; }
         public Vector3 velocity { get; set; }
+        public Vector3 angularVelocity { get; set; }
     }
 
     public sealed class Animator : Behaviour

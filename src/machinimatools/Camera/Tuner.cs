@@ -77,7 +77,7 @@ namespace MachinimaTools
                 () => L == null ? 0f : L.Sat,
                 v => { if (L != null) { L.Sat = v; Lighting.Instance.ApplyColor(L); } },
                 0f, 1f, 0.05f, 0.01f, "", "Light", 0f),
-            Make("Light fade", Cfg.LightFade, 0f, 10f, 0.1f, 0.02f, "s", "Lights"),
+            Make("Light fade", Cfg.LightFade, 0f, 10f, 0.1f, 0.02f, "s", "Light"),
 
             Make("Sun intensity", Cfg.SunIntensity, 0f, 8f, 0.1f, 0.02f, "", "Sun"),
             Make("Sun kelvin", Cfg.SunKelvin, 1500f, 12000f, 100f, 25f, "K", "Sun"),
