@@ -157,8 +157,7 @@ namespace Tests
             Assert.True(RenderSettings.ambientMode == AmbientMode.Flat && !RenderSettings.ambientLight.Equals(a0));
             // A new stage loads its own ambient while the override is on: that is what comes back.
             (RenderSettings.ambientMode, RenderSettings.ambientLight) = (AmbientMode.Skybox, a0 = new Color(0.1f, 0.2f, 0.3f, 1f));
-            Do("wait 1");
-            Do("click Switches", "click SunOverride", "click AmbientOverride", "wait 1");
+            Do("wait 1", "click Switches", "click SunOverride", "click AmbientOverride", "wait 1");
             Assert.True(sun.intensity == i0 && sun.color.Equals(c0) && RenderSettings.ambientLight.Equals(a0));
             Near(r0, sun.transform.eulerAngles, 1e-2f);
         }
