@@ -302,7 +302,7 @@ namespace MachinimaTools
             _yaw = _targetYaw = e.y;
         }
 
-        // Where the cut angles hang. World ignores the body. BodyForward takes the character's
+        // Where the cut angles hang. World ignores the body. Actor takes the character's
         // facing flattened to the ground: characterDirection, then the transform, then the raw forward vector.
         private Quaternion MountFrameNow()
         {
@@ -322,10 +322,10 @@ namespace MachinimaTools
                     Quaternion boneRot = _bone.rotation;
                     if (!Cfg.MountLevelHorizon.Value) return boneRot;
 
-                    Vector3 fwd2 = boneRot * Vector3.forward;
+                    Vector3 boneForward = boneRot * Vector3.forward;
                     // Pointing near vertical. Keep the bone rotation instead of flipping.
-                    if (Mathf.Abs(fwd2.y) > 0.98f) return boneRot;
-                    return Quaternion.LookRotation(fwd2, Vector3.up);
+                    if (Mathf.Abs(boneForward.y) > 0.98f) return boneRot;
+                    return Quaternion.LookRotation(boneForward, Vector3.up);
             }
         }
 

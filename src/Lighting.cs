@@ -10,7 +10,7 @@ namespace MachinimaTools
     internal class PlacedLight
     {
         public GameObject Go;
-        public Light L;
+        public Light Light;
         public Follow Mode;
         public Transform Anchor;
         public Vector3 LocalPos;
@@ -81,8 +81,8 @@ namespace MachinimaTools
                 float want = p.On ? 1f : 0f;
                 p.Level = fade > 0.001f ? Mathf.MoveTowards(p.Level, want, dt / fade) : want;
                 float eased = p.Level * p.Level * (3f - 2f * p.Level);
-                p.L.intensity = p.Intensity * eased;
-                p.L.enabled = eased > 0.001f;
+                p.Light.intensity = p.Intensity * eased;
+                p.Light.enabled = eased > 0.001f;
 
                 switch (p.Mode)
                 {
@@ -119,7 +119,7 @@ namespace MachinimaTools
             l.color = Color.white;
             go.transform.SetPositionAndRotation(cam.Position, Quaternion.Euler(cam.EulerAngles));
 
-            var p = new PlacedLight { Go = go, L = l, Intensity = l.intensity };
+            var p = new PlacedLight { Go = go, Light = l, Intensity = l.intensity };
             Lights.Add(p);
             Selected = Lights.Count - 1;
             return $"{(spot ? "Spot" : "Point")} light {Lights.Count} placed here";
@@ -217,7 +217,7 @@ namespace MachinimaTools
 
         public void ApplyColor(PlacedLight p)
         {
-            p.L.color = Tinted(p.Kelvin, p.Hue, p.Sat);
+            p.Light.color = Tinted(p.Kelvin, p.Hue, p.Sat);
         }
 
         #region Sun

@@ -247,7 +247,7 @@ namespace MachinimaTools
             GUILayout.BeginHorizontal();
             for (int i = 0; i < lit.Lights.Count; i++)
             {
-                string name = (lit.Lights[i].L.type == LightType.Spot ? "Spot " : "Point ") + (i + 1);
+                string name = (lit.Lights[i].Light.type == LightType.Spot ? "Spot " : "Point ") + (i + 1);
                 if (GUILayout.Button(i == lit.Selected ? $"[{name}]" : name)) lit.Selected = i;
             }
             GUILayout.EndHorizontal();

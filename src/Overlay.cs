@@ -294,9 +294,9 @@ namespace MachinimaTools
                 if (!pl.On) c = new Color(0.6f, 0.6f, 0.6f, c.a);
 
                 Fill(new Rect(p.x - 4, p.y - 4, 8, 8), c);
-                if (pl.L.type == LightType.Spot && ToScreen(cam, pl.Go.transform.position + pl.Go.transform.forward * 2f, out Vector2 tip))
+                if (pl.Light.type == LightType.Spot && ToScreen(cam, pl.Go.transform.position + pl.Go.transform.forward * 2f, out Vector2 tip))
                     Line(p, tip, c, 1f);
-                GUI.Label(new Rect(p.x + 6, p.y - 9, 40, 18), (pl.L.type == LightType.Spot ? "S" : "P") + (i + 1), _label);
+                GUI.Label(new Rect(p.x + 6, p.y - 9, 40, 18), (pl.Light.type == LightType.Spot ? "S" : "P") + (i + 1), _label);
             }
         }
 

@@ -12,7 +12,7 @@ namespace MachinimaTools
 
         private static FreeCamRig Cam => Director.Instance == null ? null : Director.Instance.FreeCam;
 
-        private static PlacedLight L => Lighting.Instance == null ? null : Lighting.Instance.Current;
+        private static PlacedLight SelectedLight => Lighting.Instance == null ? null : Lighting.Instance.Current;
 
         public static Tunable Selected => All[Mathf.Clamp(_index, 0, All.Count - 1)];
 
@@ -54,28 +54,28 @@ namespace MachinimaTools
             Make("Follow side", Cfg.FollowSide, -100f, 100f, 0.25f, 0.05f, "m", "Rig"),
 
             Make("Light intensity",
-                () => L == null ? 0f : L.Intensity,
-                v => { if (L != null) L.Intensity = v; },
+                () => SelectedLight == null ? 0f : SelectedLight.Intensity,
+                v => { if (SelectedLight != null) SelectedLight.Intensity = v; },
                 0f, 60f, 0.5f, 0.1f, "", "Light", 6f),
             Make("Light range",
-                () => L == null ? 0f : L.L.range,
-                v => { if (L != null) L.L.range = v; },
+                () => SelectedLight == null ? 0f : SelectedLight.Light.range,
+                v => { if (SelectedLight != null) SelectedLight.Light.range = v; },
                 1f, 200f, 1f, 0.25f, "m", "Light", 25f),
             Make("Light cone",
-                () => L == null ? 0f : L.L.spotAngle,
-                v => { if (L != null) L.L.spotAngle = v; },
+                () => SelectedLight == null ? 0f : SelectedLight.Light.spotAngle,
+                v => { if (SelectedLight != null) SelectedLight.Light.spotAngle = v; },
                 5f, 170f, 2f, 0.5f, "°", "Light", 45f),
             Make("Light kelvin",
-                () => L == null ? 5500f : L.Kelvin,
-                v => { if (L != null) { L.Kelvin = v; Lighting.Instance.ApplyColor(L); } },
+                () => SelectedLight == null ? 5500f : SelectedLight.Kelvin,
+                v => { if (SelectedLight != null) { SelectedLight.Kelvin = v; Lighting.Instance.ApplyColor(SelectedLight); } },
                 1500f, 12000f, 100f, 25f, "K", "Light", 5500f),
             Make("Light hue",
-                () => L == null ? 0f : L.Hue,
-                v => { if (L != null) { L.Hue = v; Lighting.Instance.ApplyColor(L); } },
+                () => SelectedLight == null ? 0f : SelectedLight.Hue,
+                v => { if (SelectedLight != null) { SelectedLight.Hue = v; Lighting.Instance.ApplyColor(SelectedLight); } },
                 0f, 1f, 0.02f, 0.005f, "", "Light", 0f),
             Make("Light tint",
-                () => L == null ? 0f : L.Sat,
-                v => { if (L != null) { L.Sat = v; Lighting.Instance.ApplyColor(L); } },
+                () => SelectedLight == null ? 0f : SelectedLight.Sat,
+                v => { if (SelectedLight != null) { SelectedLight.Sat = v; Lighting.Instance.ApplyColor(SelectedLight); } },
                 0f, 1f, 0.05f, 0.01f, "", "Light", 0f),
             Make("Light fade", Cfg.LightFade, 0f, 10f, 0.1f, 0.02f, "s", "Light"),
 
