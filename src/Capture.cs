@@ -96,9 +96,8 @@ namespace MachinimaTools
             if (_loop != null) StopCoroutine(_loop);
             Time.captureFramerate = _defaultCaptureFramerate;
             Log.Info($"Sequence done: {Frames} frames in {_dir}");
-            string msg = $"Stopped. {Frames} frames" +
-                         (_pending > 0 ? $", {_pending} still writing" : "");
-            return msg;
+            return $"Stopped. {Frames} frames" +
+                   (_pending > 0 ? $", {_pending} still writing" : "");
         }
 
         private IEnumerator RecordLoop()

@@ -350,7 +350,7 @@ namespace MachinimaTools
             for (int k = 0; k < btnNames.Length; k++)
                 PadButtonMap[k] = c.Bind("13. Gamepad", "Button" + btnNames[k],
                     btnDef[k],
-                    k == 8 ? "Back/View/Select. ToggleFocus on this one also works while driving the character." : "");
+                    k == (int)PadButton.Back ? "Back/View/Select. ToggleFocus on this one also works while driving the character." : "");
 			HideHudOnEnter = c.Bind("4. Behavior", "HideHudOnEnter", true, "Hide the HUD on entering free cam.");
             SuppressScreenShake = c.Bind("4. Behavior", "SuppressScreenShake", true, "Zero the game's screen shake while filming.");
             EnableTimeControls = c.Bind("4. Behavior", "EnableTimeControls", true, "Pause and slow motion. Host or singleplayer only.");

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using RoR2;
 using UnityEngine;
-using Object = UnityEngine.Object;
 
 namespace MachinimaTools
 {
@@ -48,7 +47,7 @@ namespace MachinimaTools
 
         public bool OthersHidden { get; private set; }
 
-        public bool HasBookmark(int i) => i >= 0 && i < 10 && _bookmarks[i] != null;
+        public bool HasBookmark(int i) => i >= 0 && i < _bookmarks.Length && _bookmarks[i] != null;
 
         public bool Active { get; private set; }
 
@@ -404,7 +403,7 @@ namespace MachinimaTools
             bool bookmarkModifier = Input.GetKey(Cfg.KeyBookmarkModifier.Value);
             for (int i = 1; i <= 9 && FreeCam.Focus == FreeCamRig.ControlFocus.Camera; i++)
             {
-                if (!Input.GetKeyDown((KeyCode)((int)KeyCode.Alpha0 + i)))
+                if (!Input.GetKeyDown(KeyCode.Alpha0 + i))
                 {
                     continue;
                 }

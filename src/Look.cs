@@ -128,7 +128,7 @@ internal class Look
         _rainLooked = true;
         foreach (SobelRain r in Resources.FindObjectsOfTypeAll<SobelRain>())
         {
-            if (r == null || (object)r.rainTexture == null) continue;
+            if (r == null || r.rainTexture == null) continue;
             if (r.rainTexture.value == null) continue;
             _rainTex = r.rainTexture.value;
             Log.Info($"Rain texture found: {_rainTex.name}");
