@@ -167,7 +167,7 @@ namespace MachinimaTools
             if (p.Go != null) Destroy(p.Go);
             Lights.RemoveAt(Selected);
             Selected = Mathf.Min(Selected, Lights.Count - 1);
-            return $"Light removed";
+            return "Light removed";
         }
 
         public bool AnyOn
